@@ -1,0 +1,29 @@
+namespace DaldeTia;
+
+/// <summary>Lifecycle states for a download job.</summary>
+public enum JobState
+{
+    /// <summary>Waiting to be picked up by the download engine.</summary>
+    Queued,
+    /// <summary>Actively downloading and/or encoding.</summary>
+    Running,
+    /// <summary>Finished successfully.</summary>
+    Completed,
+    /// <summary>Terminated due to an error.</summary>
+    Failed,
+    /// <summary>Cancelled by the user before completion.</summary>
+    Cancelled,
+}
+
+/// <summary>Records the user's resolution to the FFMpeg-not-found prompt.</summary>
+public enum FfmpegSetupChoice
+{
+    /// <summary>No FFMpeg choice has been made yet.</summary>
+    None,
+    /// <summary>User chose "FFMpeg is installed".</summary>
+    Installed,
+    /// <summary>User selected a custom FFMpeg executable.</summary>
+    CustomSelected,
+    /// <summary>User dismissed the prompt without selecting FFMpeg.</summary>
+    Declined,
+}

@@ -1,0 +1,7 @@
+namespace DaldeTia.Core.Models;
+
+public enum DnsProfile
+{
+    Google = 0,
+    Cloudflare = 1,
+}

@@ -1,0 +1,13 @@
+using DaldeTia.Core.Models;
+
+namespace DaldeTia.Core.Services;
+
+public interface IExternalProcessRunner
+{
+    Task<ProcessRunResult> RunAsync(
+        string executable,
+        IReadOnlyList<string> arguments,
+        Action<string>? stdout,
+        Action<string>? stderr,
+        CancellationToken cancellationToken);
+}
