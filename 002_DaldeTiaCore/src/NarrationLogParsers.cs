@@ -5,6 +5,24 @@ namespace DaldeTia.Core
     internal static partial class NarrationLogParsers
     {
         /// <summary>
+        /// Masks credentials in one narration line: query-string secrets,
+        /// auth cookie values and Bearer tokens.
+        /// </summary>
+        internal static string RedactCredentials(string line)
+        {
+            line = QueryCredentialMatcher().Replace(line, "$1=***");
+            line = CookieSecretMatcher().Replace(line, "$1=***");
+            return BearerTokenMatcher().Replace(line, "Bearer ***");
+        }
+
+        /// <summary>
+        /// Removes a leading "[extractor] " preamble and the
+        /// "ERROR:|WARNING: [extractor] id: " prefix of a line.
+        /// </summary>
+        internal static string StripLogPrefix(string line) =>
+            LogLevelPrefixMatcher().Replace(BracketedLogLevelMatcher().Replace(line, string.Empty), string.Empty);
+
+        /// <summary>
         /// Matches query-string credential parameters in URL narration lines:
         /// token, sig, signature, auth, key. The parameter name and its value
         /// are captured as separate groups.

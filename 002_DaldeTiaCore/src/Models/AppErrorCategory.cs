@@ -20,4 +20,7 @@ public enum AppErrorCategory
     FileLocked = 15,
     FileTooLargeForFilesystem = 16,
     GeoRestricted = 17,
+    UnsupportedFormat = 18,
+    PaidOrParentalRestricted = 19,
+    UnsupportedSite = 20,
 }

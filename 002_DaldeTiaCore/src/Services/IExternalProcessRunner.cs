@@ -7,7 +7,7 @@ public interface IExternalProcessRunner
     Task<ProcessRunResult> RunAsync(
         string executable,
         IReadOnlyList<string> arguments,
-        Action<string>? stdout,
-        Action<string>? stderr,
-        CancellationToken cancellationToken);
+        Action<string>? onStdout = null,
+        Action<string>? onStderr = null,
+        CancellationToken cancellationToken = default);
 }
