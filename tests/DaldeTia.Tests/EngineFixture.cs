@@ -35,6 +35,7 @@ public sealed class EngineFixture : IDisposable
             "<html><head><title>Clip page</title><script type=\"application/ld+json\">{\"@context\":\"https://schema.org\"," +
             "\"@type\":\"VideoObject\",\"name\":\"Test Clip\",\"duration\":\"PT3S\",\"contentUrl\":\"" + Url("clip.mp4") +
             "\"}</script></head><body></body></html>"), "text/html");
+        Serve("empty.html", Encoding.UTF8.GetBytes("<html><body>nothing here</body></html>"), "text/html");
 
         listener.Prefixes.Add(Url(""));
         listener.Start();
@@ -54,6 +55,8 @@ public sealed class EngineFixture : IDisposable
     public string NewDirectory() => Directory.CreateDirectory(Path.Combine(Root, Guid.NewGuid().ToString("N"))).FullName;
 
     public void Serve(string path, byte[] body, string type) => files[path] = (body, type);
+
+    public long FileLength(string path) => files[path].Body.Length;
 
     public static int FreePort()
     {
