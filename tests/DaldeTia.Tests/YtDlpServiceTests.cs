@@ -55,7 +55,7 @@ public sealed class YtDlpServiceTests(EngineFixture engines)
         Assert.Equal("Tải xuống và tối ưu H.265 hoàn tất.", compressed.UserMessage);
         Assert.Equal("hevc", Codec(compressed.OutputFile!));
         Assert.True(new FileInfo(compressed.OutputFile!).Length < engines.FileLength("clip.mp4"));
-        Assert.Equal([compressed.OutputFile], Directory.GetFiles(Path.GetDirectoryName(compressed.OutputFile)!));
+        Assert.Equal(new[] { compressed.OutputFile! }, Directory.GetFiles(Path.GetDirectoryName(compressed.OutputFile)!));
         Assert.Contains(FfmpegCompressionService.Stage, progress.Stages);
         Assert.Equal("Tải xuống hoàn tất (file đã là H.265).", untouched.UserMessage);
     }
