@@ -128,7 +128,7 @@ public partial class SettingsWindow : Window
             {
                 BrowserSession = browserSession,
                 CustomCookiesFile = browserSession == null ? settings.CustomCookiesFile : null,
-                CompressionMode = ParseEnumTag(CompressionCombo!, CompressionMode.Off),
+                CompressionMode = ParseEnumTag(CompressionCombo!, CompressionMode.None),
                 Mp3BitrateKbps = ParseIntTag(Mp3BitrateCombo!, 192),
                 AutoRecoverHttp403 = Auto403Check!.IsChecked == true,
                 AllowBrowserCookieFallback = CookieFallbackCheck!.IsChecked == true,

@@ -117,7 +117,7 @@ public sealed class EngineFixture : IDisposable
             {
                 context.Response.ContentType = file.Type;
                 context.Response.ContentLength64 = file.Body.Length;
-                await context.Response.OutputStream.WriteAsync(file.Body);
+                if (context.Request.HttpMethod != "HEAD") await context.Response.OutputStream.WriteAsync(file.Body);
             }
 
             context.Response.Close();

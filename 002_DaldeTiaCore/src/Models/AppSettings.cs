@@ -4,6 +4,7 @@ public sealed record AppSettings
 {
     public string DestinationDirectory { get; init; } = string.Empty;
     public BrowserSessionSource? BrowserSession { get; init; }
+    public string? CustomCookiesFile { get; init; }
     public bool AutoRecoverHttp403 { get; init; } = true;
     public bool AllowBrowserCookieFallback { get; init; } = false;
     public bool AllowPlaylist { get; init; } = false;
