@@ -1,0 +1,32 @@
+using DaldeTia.Core.Models;
+
+namespace DaldeTia.Core.Services;
+
+/// <summary>The saved download history, newest first.</summary>
+public sealed class HistoryStore
+{
+    private readonly AppPaths _paths;
+    private readonly SemaphoreSlim _gate = new(1, 1);
+
+    public HistoryStore(AppPaths paths)
+    {
+        _paths = paths;
+    }
+
+    public Task<IReadOnlyList<HistoryEntry>> LoadAsync() =>
+        JsonFile.ReadAsync<IReadOnlyList<HistoryEntry>>(_paths.HistoryFile, []);
+
+    public async Task AddAsync(HistoryEntry entry)
+    {
+        await _gate.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            IReadOnlyList<HistoryEntry> entries = [entry, .. await LoadAsync().ConfigureAwait(false)];
+            await JsonFile.WriteAsync(_paths.HistoryFile, entries).ConfigureAwait(false);
+        }
+        finally
+        {
+            _gate.Release();
+        }
+    }
+}
