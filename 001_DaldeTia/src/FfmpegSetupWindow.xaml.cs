@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Navigation;
+using DaldeTia.Core.Models;
 using DaldeTia.Core.Services;
 using Microsoft.Win32;
 
@@ -56,6 +57,28 @@ public partial class FfmpegSetupWindow : Window
 
     /// <summary>Exact ffmpeg.exe path picked by the user, if any.</summary>
     public string? CustomFfmpegPath { get; private set; }
+
+    /// <summary>
+    /// Applies the choice to the settings and the engine paths, as the settings
+    /// window and the first-run offer both do. Null when nothing was chosen.
+    /// </summary>
+    public AppSettings? ApplyChoice(AppSettings settings, EnginePaths enginePaths)
+    {
+        // The suggested install drops a custom path; a picked FFmpeg keeps its path.
+        var updated = Choice switch
+        {
+            FfmpegSetupChoice.Installed => settings with { FfmpegDeclined = false, CustomFfmpegPath = null },
+            FfmpegSetupChoice.CustomSelected => settings with { FfmpegDeclined = false, CustomFfmpegPath = CustomFfmpegPath },
+            FfmpegSetupChoice.Declined => settings with { FfmpegDeclined = true },
+            _ => null
+        };
+        if (updated != null && FfmpegDirectory != null)
+        {
+            enginePaths.FfmpegDirectory = FfmpegDirectory;
+        }
+
+        return updated;
+    }
 
     private async Task LookUpReleaseAsync()
     {

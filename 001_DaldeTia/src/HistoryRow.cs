@@ -44,4 +44,7 @@ public sealed partial class HistoryRow
     public string Location => IsMissing
         ? Entry.OutputFilePath + "\n(Không tìm thấy file — có thể ổ đĩa chưa được cắm)"
         : Entry.OutputFilePath ?? Entry.DestinationDirectory;
+
+    /// <summary>True when a file path is set and no file is there.</summary>
+    internal static bool CheckMissing(string? path) => !string.IsNullOrEmpty(path) && !File.Exists(path);
 }

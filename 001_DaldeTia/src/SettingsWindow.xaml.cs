@@ -382,22 +382,10 @@ public partial class SettingsWindow : Window
 
         var window = new FfmpegSetupWindow { Owner = this };
         window.ShowDialog();
-        // Cài bản gợi ý thì bỏ đường dẫn tự chọn; chọn bản có sẵn thì lưu đường dẫn đó.
-        var updated = window.Choice switch
-        {
-            FfmpegSetupChoice.Installed => settings with { FfmpegDeclined = false, CustomFfmpegPath = null },
-            FfmpegSetupChoice.CustomSelected => settings with { FfmpegDeclined = false, CustomFfmpegPath = window.CustomFfmpegPath },
-            FfmpegSetupChoice.Declined => settings with { FfmpegDeclined = true },
-            _ => null
-        };
+        var updated = window.ApplyChoice(settings, enginePaths);
         if (updated == null)
         {
             return;
-        }
-
-        if (window.FfmpegDirectory != null)
-        {
-            enginePaths.FfmpegDirectory = window.FfmpegDirectory;
         }
 
         await SaveImmediatelyAsync(updated);
@@ -552,13 +540,13 @@ public partial class SettingsWindow : Window
         return int.TryParse(tag, out var value) ? value : fallback;
     }
 
-    private static T ParseEnumTag<T>(ComboBox combo, T fallback) where T : struct, Enum
+    internal static T ParseEnumTag<T>(ComboBox combo, T fallback) where T : struct, Enum
     {
         var tag = (combo.SelectedItem as ComboBoxItem)?.Tag?.ToString();
         return Enum.TryParse<T>(tag, out var value) ? value : fallback;
     }
 
-    private static void SelectTag(ComboBox combo, string tag)
+    internal static void SelectTag(ComboBox combo, string tag)
     {
         foreach (ComboBoxItem item in combo.Items.OfType<ComboBoxItem>())
         {
