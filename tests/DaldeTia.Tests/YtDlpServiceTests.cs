@@ -108,7 +108,7 @@ public sealed class YtDlpServiceTests(EngineFixture engines)
         using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(2));
         var cancelled = await new YtDlpService(new ExternalProcessRunner(), engines.Paths())
             .DownloadAsync(new DownloadRequest(engines.Url("stall"), engines.NewDirectory()), null, cancel.Token);
-        var silent = await Download(engines.Url("stall"), r => r with { AutoRecoverHttp403 = false });
+        var silent = await Download(engines.Url("stall"), r => r with { AutoRecoverHttp403 = false }, preDownloadSeconds: 3);
 
         Assert.Equal(AppErrorCategory.Cancelled, cancelled.ErrorCategory);
         Assert.Equal(AppErrorCategory.Network, silent.ErrorCategory);
@@ -116,10 +116,11 @@ public sealed class YtDlpServiceTests(EngineFixture engines)
     }
 
     private Task<DownloadResult> Download(
-        string url, Func<DownloadRequest, DownloadRequest>? configure = null, Recorder? progress = null, bool withFfmpeg = true)
+        string url, Func<DownloadRequest, DownloadRequest>? configure = null, Recorder? progress = null,
+        bool withFfmpeg = true, int preDownloadSeconds = 30)
     {
         var service = new YtDlpService(new ExternalProcessRunner(), engines.Paths(withFfmpeg),
-            preDownloadTimeout: TimeSpan.FromSeconds(3), retryDelay: TimeSpan.Zero);
+            preDownloadTimeout: TimeSpan.FromSeconds(preDownloadSeconds), retryDelay: TimeSpan.Zero);
         var request = new DownloadRequest(url, engines.NewDirectory());
         return service.DownloadAsync(configure?.Invoke(request) ?? request, progress);
     }
