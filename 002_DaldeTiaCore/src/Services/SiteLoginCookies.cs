@@ -53,14 +53,13 @@ public static class SiteLoginCookies
     /// <summary>Writes a decrypted copy of the protected cookie file for one yt-dlp run.</summary>
     public static TemporaryCookieFile CreateTemporaryFile(string file)
     {
-        var text = ProtectedData.Unprotect(File.ReadAllBytes(file), null, DataProtectionScope.CurrentUser);
         var path = Path.Combine(Path.GetTempPath(), "daldetia-cookies-" + Guid.NewGuid().ToString("N") + ".txt");
-        File.WriteAllBytes(path, text);
+        File.WriteAllBytes(path, ReadProtected(file));
         return new TemporaryCookieFile(path);
     }
 
     private static List<string> ReadCookieLines(string file) =>
-        Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(file), null, DataProtectionScope.CurrentUser))
+        Encoding.UTF8.GetString(ReadProtected(file))
             .Split('\n')
             .Select(line => line.TrimEnd('\r'))
             .Where(line => line.Length > 0 && (!line.StartsWith('#') || line.StartsWith(HttpOnlyPrefix, StringComparison.Ordinal)))
@@ -73,6 +72,9 @@ public static class SiteLoginCookies
         if (domain.StartsWith(HttpOnlyPrefix, StringComparison.Ordinal)) domain = domain[HttpOnlyPrefix.Length..];
         return string.Join('.', domain.Trim('.').Split('.').TakeLast(2));
     }
+
+    private static byte[] ReadProtected(string file) =>
+        ProtectedData.Unprotect(File.ReadAllBytes(file), null, DataProtectionScope.CurrentUser);
 
     private static void WriteProtected(string file, string text)
     {
