@@ -17,5 +17,5 @@ public sealed class EnginePaths
     public string FfmpegDirectory { get; set; }
     public string Ffmpeg => Path.Combine(FfmpegDirectory, "ffmpeg.exe");
     public string Ffprobe => Path.Combine(FfmpegDirectory, "ffprobe.exe");
-    public bool FfmpegAvailable => File.Exists(Ffmpeg) && File.Exists(Ffprobe);
+    public bool FfmpegAvailable => FfmpegInstaller.IsComplete(FfmpegDirectory);
 }
