@@ -73,7 +73,9 @@ public sealed class YtDlpUpdateService
                 return;
             }
 
-            var backup = backups.FirstOrDefault(b => LooksLikeEngine(b.FullName));
+            // Backup không cũ hơn một engine dùng được là phần sót của lần cập nhật đã ổn định (xem UpdateCoreAsync).
+            var engineWritten = LooksLikeEngine(paths.YtDlp) ? File.GetLastWriteTimeUtc(paths.YtDlp) : DateTime.MaxValue;
+            var backup = backups.FirstOrDefault(b => LooksLikeEngine(b.FullName) && b.LastWriteTimeUtc < engineWritten);
             var restored = false;
             if (backup is not null)
             {
@@ -177,6 +179,10 @@ public sealed class YtDlpUpdateService
                     Thread.Sleep(250);
                 }
             }
+
+            // Vẫn không xoá được: đánh dấu backup mới hơn engine để RecoverInterruptedUpdate chỉ dọn, không hạ cấp.
+            try { if (!keepBackup && File.Exists(backup)) File.SetLastWriteTimeUtc(backup, DateTime.UtcNow); }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }
         }
     }
 
