@@ -13,15 +13,25 @@ public sealed class HistoryStore
         _paths = paths;
     }
 
-    public Task<IReadOnlyList<HistoryEntry>> LoadAsync() =>
-        JsonFile.ReadAsync<IReadOnlyList<HistoryEntry>>(_paths.HistoryFile, []);
+    public async Task<IReadOnlyList<HistoryEntry>> LoadAsync()
+    {
+        await _gate.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            return await JsonFile.ReadAsync<IReadOnlyList<HistoryEntry>>(_paths.HistoryFile, []).ConfigureAwait(false);
+        }
+        finally
+        {
+            _gate.Release();
+        }
+    }
 
     public async Task AddAsync(HistoryEntry entry)
     {
         await _gate.WaitAsync().ConfigureAwait(false);
         try
         {
-            IReadOnlyList<HistoryEntry> entries = [entry, .. await LoadAsync().ConfigureAwait(false)];
+            IReadOnlyList<HistoryEntry> entries = [entry, .. await JsonFile.ReadAsync<IReadOnlyList<HistoryEntry>>(_paths.HistoryFile, []).ConfigureAwait(false)];
             await JsonFile.WriteAsync(_paths.HistoryFile, entries).ConfigureAwait(false);
         }
         finally
