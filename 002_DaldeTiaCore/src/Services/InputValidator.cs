@@ -8,7 +8,8 @@ public static class InputValidator
         uri = null!;
         var text = input?.Trim() ?? string.Empty;
         if (text.Length == 0 || text.Any(char.IsWhiteSpace)) return false;
-        if (!text.Contains("://", StringComparison.Ordinal)) text = "https://" + text;
+        var schemeEnd = text.IndexOf("://", StringComparison.Ordinal);
+        if (schemeEnd < 0 || text.IndexOfAny(['/', '?', '#']) < schemeEnd) text = "https://" + text;
         if (!Uri.TryCreate(text, UriKind.Absolute, out var parsed)
             || parsed.Scheme is not ("http" or "https")
             || string.IsNullOrEmpty(parsed.Host))
