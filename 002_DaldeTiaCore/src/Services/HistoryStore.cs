@@ -18,7 +18,7 @@ public sealed class HistoryStore
         await _gate.WaitAsync().ConfigureAwait(false);
         try
         {
-            return await JsonFile.ReadAsync<IReadOnlyList<HistoryEntry>>(_paths.HistoryFile, []).ConfigureAwait(false);
+            return await ReadAsync().ConfigureAwait(false);
         }
         finally
         {
@@ -31,7 +31,7 @@ public sealed class HistoryStore
         await _gate.WaitAsync().ConfigureAwait(false);
         try
         {
-            IReadOnlyList<HistoryEntry> entries = [entry, .. await JsonFile.ReadAsync<IReadOnlyList<HistoryEntry>>(_paths.HistoryFile, []).ConfigureAwait(false)];
+            IReadOnlyList<HistoryEntry> entries = [entry, .. await ReadAsync().ConfigureAwait(false)];
             await JsonFile.WriteAsync(_paths.HistoryFile, entries).ConfigureAwait(false);
         }
         finally
@@ -39,4 +39,7 @@ public sealed class HistoryStore
             _gate.Release();
         }
     }
+
+    private Task<IReadOnlyList<HistoryEntry>> ReadAsync() =>
+        JsonFile.ReadAsync<IReadOnlyList<HistoryEntry>>(_paths.HistoryFile, []);
 }

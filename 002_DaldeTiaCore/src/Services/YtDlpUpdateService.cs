@@ -74,7 +74,8 @@ public sealed class YtDlpUpdateService
             }
 
             // Backup không cũ hơn một engine dùng được là phần sót của lần cập nhật đã ổn định (xem UpdateCoreAsync).
-            var engineWritten = LooksLikeEngine(paths.YtDlp) ? File.GetLastWriteTimeUtc(paths.YtDlp) : DateTime.MaxValue;
+            var engineUsable = LooksLikeEngine(paths.YtDlp);
+            var engineWritten = engineUsable ? File.GetLastWriteTimeUtc(paths.YtDlp) : DateTime.MaxValue;
             var backup = backups.FirstOrDefault(b => LooksLikeEngine(b.FullName) && b.LastWriteTimeUtc < engineWritten);
             var restored = false;
             if (backup is not null)
@@ -90,7 +91,7 @@ public sealed class YtDlpUpdateService
             }
             else
             {
-                restored = LooksLikeEngine(paths.YtDlp);
+                restored = engineUsable;
             }
 
             if (!restored)
