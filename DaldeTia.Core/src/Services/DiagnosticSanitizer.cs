@@ -4,5 +4,5 @@ namespace DaldeTia.Core.Services;
 public static class DiagnosticSanitizer
 {
     public static string Sanitize(IEnumerable<string> lines) =>
-        string.Join(Environment.NewLine, lines.Select(NarrationLogParsers.RedactCredentials));
+        string.Join(Environment.NewLine, lines.Select(LogLineParsers.RedactCredentials));
 }

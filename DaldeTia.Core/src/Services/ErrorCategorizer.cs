@@ -54,7 +54,7 @@ public static partial class ErrorCategorizer
     /// <summary>The text less log-level/extractor-id prefixes and URLs.</summary>
     public static string StripVolatileText(string text) =>
         string.Join(Environment.NewLine, text.Split('\n')
-            .Select(line => UrlMatcher().Replace(NarrationLogParsers.StripLogPrefix(line.TrimEnd('\r')), string.Empty)));
+            .Select(line => UrlMatcher().Replace(LogLineParsers.StripLogPrefix(line.TrimEnd('\r')), string.Empty)));
 
     /// <summary>Whether the text reads like no network at all (no DNS, unreachable network).</summary>
     public static bool LooksOffline(string text) => OfflineMatcher().IsMatch(text);

@@ -2,10 +2,10 @@ using System.Text.RegularExpressions;
 
 namespace DaldeTia.Core
 {
-    internal static partial class NarrationLogParsers
+    internal static partial class LogLineParsers
     {
         /// <summary>
-        /// Masks credentials in one narration line: query-string secrets,
+        /// Masks credentials in one log line: query-string secrets,
         /// auth cookie values and Bearer tokens.
         /// </summary>
         internal static string RedactCredentials(string line)
@@ -23,7 +23,7 @@ namespace DaldeTia.Core
             LogLevelPrefixMatcher().Replace(BracketedLogLevelMatcher().Replace(line, string.Empty), string.Empty);
 
         /// <summary>
-        /// Matches query-string credential parameters in URL narration lines:
+        /// Matches query-string credential parameters in URL log lines:
         /// token, sig, signature, auth, key. The parameter name and its value
         /// are captured as separate groups.
         /// </summary>
@@ -40,7 +40,7 @@ namespace DaldeTia.Core
         private static partial Regex CookieSecretMatcher();
 
         /// <summary>
-        /// Matches Bearer tokens in HTTP header narration lines. Bearer tokens
+        /// Matches Bearer tokens in HTTP header log lines. Bearer tokens
         /// are unambiguous and need no further contextual gating — the word
         /// "Bearer" itself is the signal.
         /// </summary>
