@@ -130,10 +130,10 @@ public sealed class YtDlpService
             var attempts = Http403RecoveryPlanner.BuildAttempts(request);
             var accumulatedDiagnostics = new List<string>();
             // Two budgets run side by side and never share a counter: the time
-            // window (preDownloadTimes) targets a website that authorises the
+            // window (preDownloadTimeouts) targets a website that authorises the
             // media URL but then stops answering it, while networkResumes allows
             // up to three gap-free resumes after transient dropped connections.
-            var timeouts = 0;
+            var preDownloadTimeouts = 0;
             var networkResumes = 0;
             var fileLockRetries = 0;
             var resuming = false;
@@ -186,7 +186,7 @@ public sealed class YtDlpService
                         request, execution, ffmpegDir is not null, progress, cancellationToken).ConfigureAwait(false);
                 }
 
-                if (execution.TimedOutBeforeProgress) timeouts++;
+                if (execution.TimedOutBeforeProgress) preDownloadTimeouts++;
 
                 // StandardError already holds the lines for this attempt, so read
                 // them directly instead of counting on the bounded
@@ -218,9 +218,9 @@ public sealed class YtDlpService
                     && IsRecoveryAttemptUnavailable(ErrorCategorizer.StripVolatileText(errorText), attempt);
                 // Override recovery is a last resort for a direct URL the site denies.
                 // Never suppress a terminal DRM/geo error with it.
-                var geoOrDrmOverride = attempt.UrlOverride is not null
+                var urlOverrideFailure = attempt.UrlOverride is not null
                     && category is not (AppErrorCategory.DrmProtected or AppErrorCategory.GeoRestricted);
-                if (!attemptUnavailable && !geoOrDrmOverride || lastCategory is null)
+                if (!attemptUnavailable && !urlOverrideFailure || lastCategory is null)
                 {
                     // An unavailable recovery attempt or a URL override failure
                     // must not replace the earlier, more meaningful cause.
@@ -257,7 +257,7 @@ public sealed class YtDlpService
                 }
 
                 var hasCookieAttemptLeft = attempts.Skip(index + 1).Any(a => a.CookiesFile is not null ||
-                    a.BrowserSession is { } sameBrowserFallback && sameBrowserFallback != attempt.BrowserSession);
+                    a.BrowserSession is { } browser && browser != attempt.BrowserSession);
                 // Rate limits: pause before the next session attempt so the resend
                 // does not land inside the same throttle window.
                 if (category == AppErrorCategory.RateLimited && hasCookieAttemptLeft)
@@ -270,7 +270,7 @@ public sealed class YtDlpService
                     or AppErrorCategory.UnsupportedSite or AppErrorCategory.UnsupportedFormat
                     or AppErrorCategory.FileTooLargeForFilesystem;
                 if (index + 1 < attempts.Count
-                    && ((execution.TimedOutBeforeProgress && timeouts < MaxPreDownloadTimeouts
+                    && ((execution.TimedOutBeforeProgress && preDownloadTimeouts < MaxPreDownloadTimeouts
                             || category == AppErrorCategory.HttpForbidden
                             || (category is AppErrorCategory.AccessRequired or AppErrorCategory.RateLimited
                                 or AppErrorCategory.GeoRestricted) && hasCookieAttemptLeft)
