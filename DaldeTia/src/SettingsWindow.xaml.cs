@@ -36,10 +36,10 @@ public partial class SettingsWindow : Window
     {
         busy = value;
         busyStatus = value ? status : null;
-        SaveButton!.IsEnabled = CancelButton!.IsEnabled = !value;
-        UpdateEngineButton!.IsEnabled = ApplyDnsButton!.IsEnabled = RestoreDnsButton!.IsEnabled =
-            FlushDnsButton!.IsEnabled = !value;
-        FfmpegSetupButton!.IsEnabled = FfmpegForgetButton!.IsEnabled = !value;
+        SaveButton.IsEnabled = CancelButton.IsEnabled = !value;
+        UpdateEngineButton.IsEnabled = ApplyDnsButton.IsEnabled = RestoreDnsButton.IsEnabled =
+            FlushDnsButton.IsEnabled = !value;
+        FfmpegSetupButton.IsEnabled = FfmpegForgetButton.IsEnabled = !value;
     }
 
     public SettingsWindow(
@@ -71,13 +71,13 @@ public partial class SettingsWindow : Window
         // định sẽ bị nút OK/Hủy cắt mất; co lại/chuyển chế độ chụm khi cần.
         ShellHelper.FitToWorkArea(this);
 
-        SelectTag(BrowserSessionCombo!, (settings.BrowserSession?.ToString()) ?? "None");
-        SelectTag(Mp3BitrateCombo!, settings.Mp3BitrateKbps.ToString());
-        SelectTag(CompressionCombo!, settings.CompressionMode.ToString());
-        Auto403Check!.IsChecked = settings.AutoRecoverHttp403;
-        CookieFallbackCheck!.IsChecked = settings.AllowBrowserCookieFallback;
-        PlaylistCheck!.IsChecked = settings.AllowPlaylist;
-        AutoGoogleCheck!.IsChecked = settings.AutoGoogleHelp;
+        SelectTag(BrowserSessionCombo, settings.BrowserSession?.ToString() ?? "None");
+        SelectTag(Mp3BitrateCombo, settings.Mp3BitrateKbps.ToString());
+        SelectTag(CompressionCombo, settings.CompressionMode.ToString());
+        Auto403Check.IsChecked = settings.AutoRecoverHttp403;
+        CookieFallbackCheck.IsChecked = settings.AllowBrowserCookieFallback;
+        PlaylistCheck.IsChecked = settings.AllowPlaylist;
+        AutoGoogleCheck.IsChecked = settings.AutoGoogleHelp;
         try
         {
             SiteLoginCookies.MigrateLegacy(appPaths);
@@ -90,7 +90,7 @@ public partial class SettingsWindow : Window
 
         // Chờ đọc cấu hình xong mới bật checkbox: nếu không, người dùng có thể
         // đổi ô tích trước khi trạng thái đã lưu được nạp vào.
-        AutoUpdateEngineCheck!.IsEnabled = false;
+        AutoUpdateEngineCheck.IsEnabled = false;
         try
         {
             engineState = await engineStateStore.LoadAsync();
@@ -116,7 +116,7 @@ public partial class SettingsWindow : Window
             return;
         }
         e.Cancel = true;
-        (busyStatus ?? EngineStatusText!).Text = "Đang thực hiện thao tác, vui lòng đợi…";
+        (busyStatus ?? EngineStatusText).Text = "Đang thực hiện thao tác, vui lòng đợi…";
     }
 
     private async void Save_Click(object sender, RoutedEventArgs e)
@@ -128,12 +128,12 @@ public partial class SettingsWindow : Window
             {
                 BrowserSession = browserSession,
                 CustomCookiesFile = browserSession == null ? settings.CustomCookiesFile : null,
-                CompressionMode = ParseEnumTag(CompressionCombo!, CompressionMode.None),
-                Mp3BitrateKbps = ParseIntTag(Mp3BitrateCombo!, 192),
-                AutoRecoverHttp403 = Auto403Check!.IsChecked == true,
-                AllowBrowserCookieFallback = CookieFallbackCheck!.IsChecked == true,
-                AllowPlaylist = PlaylistCheck!.IsChecked == true,
-                AutoGoogleHelp = AutoGoogleCheck!.IsChecked == true
+                CompressionMode = ParseEnumTag(CompressionCombo, CompressionMode.None),
+                Mp3BitrateKbps = ParseIntTag(Mp3BitrateCombo, 192),
+                AutoRecoverHttp403 = Auto403Check.IsChecked == true,
+                AllowBrowserCookieFallback = CookieFallbackCheck.IsChecked == true,
+                AllowPlaylist = PlaylistCheck.IsChecked == true,
+                AutoGoogleHelp = AutoGoogleCheck.IsChecked == true
             };
 
             // DNS đổi ngay tức thì qua UI trên trạng thái hiện thực → không lưu vào AppSettings.
@@ -141,7 +141,7 @@ public partial class SettingsWindow : Window
             settings = updated;
 
             if (engineStateLoaded &&
-                (engineState.AutoUpdateEnabled != (AutoUpdateEngineCheck!.IsChecked == true)))
+                (engineState.AutoUpdateEnabled != (AutoUpdateEngineCheck.IsChecked == true)))
             {
                 var refreshed = await engineStateStore.LoadAsync();
                 engineState = refreshed with { AutoUpdateEnabled = AutoUpdateEngineCheck.IsChecked != false };
@@ -191,22 +191,22 @@ public partial class SettingsWindow : Window
         {
             var network = new WindowsNetworkService(runner);
             var (success, message) = await network.FlushDnsAsync();
-            DnsStatusText!.Text = success ? "Đã flush DNS." : message;
+            DnsStatusText.Text = success ? "Đã flush DNS." : message;
         }
         catch (Exception ex)
         {
-            DnsStatusText!.Text = "Flush DNS thất bại: " + ex.Message;
+            DnsStatusText.Text = "Flush DNS thất bại: " + ex.Message;
         }
         finally { SetBusy(false); }
     }
 
     private async void ApplyDns_Click(object sender, RoutedEventArgs e)
     {
-        var profile = ParseEnumTag(DnsProfileCombo!, DnsProfile.Google);
+        var profile = ParseEnumTag(DnsProfileCombo, DnsProfile.Google);
         var preview = dns.PreviewApply(profile);
         if (preview is null)
         {
-            DnsStatusText!.Text = "Không tìm thấy card mạng đang kết nối Internet.";
+            DnsStatusText.Text = "Không tìm thấy card mạng đang kết nối Internet.";
             return;
         }
 
@@ -223,12 +223,12 @@ public partial class SettingsWindow : Window
         if (MessageBox.Show(this, message, ShellHelper.AppTitle,
                 MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes)
         {
-            DnsStatusText!.Text = "Chưa thay đổi DNS.";
+            DnsStatusText.Text = "Chưa thay đổi DNS.";
             return;
         }
 
         SetBusy(true, DnsStatusText);
-        DnsStatusText!.Text = "Đang chờ quyền Administrator…";
+        DnsStatusText.Text = "Đang chờ quyền Administrator…";
         try
         {
             var result = await dns.ApplyAsync(profile);
@@ -238,7 +238,7 @@ public partial class SettingsWindow : Window
         }
         catch (Exception ex)
         {
-            DnsStatusText!.Text = "Không thể thay đổi DNS: " + ex.Message;
+            DnsStatusText.Text = "Không thể thay đổi DNS: " + ex.Message;
         }
         finally { SetBusy(false); }
     }
@@ -248,7 +248,7 @@ public partial class SettingsWindow : Window
         var plans = dns.PlanRestore(out var notes);
         if (plans.Count == 0)
         {
-            DnsStatusText!.Text = notes.Count > 0
+            DnsStatusText.Text = notes.Count > 0
                 ? string.Join(" ", notes)
                 : "Không có cấu hình DNS cũ cần khôi phục.";
             return;
@@ -265,7 +265,7 @@ public partial class SettingsWindow : Window
         }
 
         SetBusy(true, DnsStatusText);
-        DnsStatusText!.Text = "Đang chờ quyền Administrator…";
+        DnsStatusText.Text = "Đang chờ quyền Administrator…";
         try
         {
             var result = await dns.RestoreAsync(plans);
@@ -273,7 +273,7 @@ public partial class SettingsWindow : Window
         }
         catch (Exception ex)
         {
-            DnsStatusText!.Text = "Không thể khôi phục DNS: " + ex.Message;
+            DnsStatusText.Text = "Không thể khôi phục DNS: " + ex.Message;
         }
         finally { SetBusy(false); }
     }
@@ -288,7 +288,7 @@ public partial class SettingsWindow : Window
         }
 
         SetBusy(true, EngineStatusText);
-        EngineStatusText!.Text = "Đang cập nhật yt-dlp…";
+        EngineStatusText.Text = "Đang cập nhật yt-dlp…";
         try
         {
             var (ok, message) = await new YtDlpUpdateService(runner, enginePaths).UpdateAsync();
@@ -312,7 +312,7 @@ public partial class SettingsWindow : Window
         }
         catch (OperationCanceledException)
         {
-            EngineStatusText!.Text = "Đã dừng cập nhật.";
+            EngineStatusText.Text = "Đã dừng cập nhật.";
         }
         finally
         {
@@ -333,7 +333,7 @@ public partial class SettingsWindow : Window
             var hasDenoFile = File.Exists(enginePaths.Deno);
             var brokenEngine = !info.YtDlpPresent;
 
-            EngineStatusText!.Text = $"{(info.YtDlpPresent ? "yt-dlp " + (info.YtDlpVersion ?? "?") : "thiếu yt-dlp")} · {(hasDenoFile ? "Deno có" : "không có Deno (YouTube có thể thiếu định dạng)")}" +
+            EngineStatusText.Text = $"{(info.YtDlpPresent ? "yt-dlp " + (info.YtDlpVersion ?? "?") : "thiếu yt-dlp")} · {(hasDenoFile ? "Deno có" : "không có Deno (YouTube có thể thiếu định dạng)")}" +
                                        (brokenEngine ? " — hãy cài lại ứng dụng" : string.Empty);
             EngineStatusText.Foreground = brokenEngine
                 ? (System.Windows.Media.Brush)FindResource("DangerBrush")
@@ -342,7 +342,7 @@ public partial class SettingsWindow : Window
         }
         catch (Exception ex)
         {
-            EngineStatusText!.Text = "Không đọc được phiên bản engine: " + ex.Message;
+            EngineStatusText.Text = "Không đọc được phiên bản engine: " + ex.Message;
         }
     }
 
@@ -356,7 +356,7 @@ public partial class SettingsWindow : Window
                 Path.GetFullPath(defaultDirectory).TrimEnd('\\'),
                 StringComparison.OrdinalIgnoreCase);
 
-        FfmpegStatusText!.Text = version is null
+        FfmpegStatusText.Text = version is null
             ? settings.FfmpegDeclined
                 ? "Không dùng: chỉ tải định dạng một tệp, nhạc giữ định dạng gốc, không nén H.265."
                 : "Chưa có (không đi kèm bộ cài). Ứng dụng sẽ hỏi khi cần, hoặc bấm “Tải / chọn FFmpeg…”."
@@ -364,7 +364,7 @@ public partial class SettingsWindow : Window
                 ? "FFmpeg " + version + " có sẵn trên máy: " + enginePaths.Ffmpeg
                 : "FFmpeg " + version + " đã tải về " + defaultDirectory + " (giấy phép GPLv3)";
         // Có bản dùng được hoặc chưa từ chối: cho chọn không dùng FFmpeg.
-        FfmpegForgetButton!.Visibility = version is not null || !settings.FfmpegDeclined
+        FfmpegForgetButton.Visibility = version is not null || !settings.FfmpegDeclined
             ? Visibility.Visible
             : Visibility.Collapsed;
     }
@@ -477,10 +477,10 @@ public partial class SettingsWindow : Window
     private void RefreshSiteLoginStatus()
     {
         var sites = SiteLoginCookies.SignedInSites(SiteLoginCookies.FilePath(appPaths));
-        SiteLoginStatusText!.Text = sites.Count > 0
+        SiteLoginStatusText.Text = sites.Count > 0
             ? "Đã đăng nhập: " + string.Join(", ", sites) + " · tự dùng khi website đòi đăng nhập"
             : "Dùng cho Facebook, Instagram, TikTok… khi website đòi đăng nhập";
-        SiteLogoutButton!.Visibility = sites.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+        SiteLogoutButton.Visibility = sites.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
     }
 
     private void SiteLogin_Click(object sender, RoutedEventArgs e)
@@ -524,14 +524,14 @@ public partial class SettingsWindow : Window
         }
         catch (Exception ex)
         {
-            EngineStatusText!.Text = "Không mở được thư mục log: " + ex.Message;
+            EngineStatusText.Text = "Không mở được thư mục log: " + ex.Message;
         }
     }
 
     private BrowserSessionSource? GetBrowserSession()
     {
-        var tag = (BrowserSessionCombo!.SelectedItem as ComboBoxItem)?.Tag?.ToString();
-        return Enum.TryParse<BrowserSessionSource>(tag, out var value) ? value : (BrowserSessionSource?)null;
+        var tag = (BrowserSessionCombo.SelectedItem as ComboBoxItem)?.Tag?.ToString();
+        return Enum.TryParse<BrowserSessionSource>(tag, out var value) ? value : null;
     }
 
     private static int ParseIntTag(ComboBox combo, int fallback)
@@ -548,7 +548,7 @@ public partial class SettingsWindow : Window
 
     internal static void SelectTag(ComboBox combo, string tag)
     {
-        foreach (ComboBoxItem item in combo.Items.OfType<ComboBoxItem>())
+        foreach (var item in combo.Items.OfType<ComboBoxItem>())
         {
             if (string.Equals(item.Tag?.ToString(), tag, StringComparison.OrdinalIgnoreCase))
             {

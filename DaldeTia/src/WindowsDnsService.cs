@@ -182,7 +182,7 @@ internal sealed class WindowsDnsService
     {
         foreach (var nic in NetworkInterface.GetAllNetworkInterfaces())
         {
-            System.Net.NetworkInformation.IPv4InterfaceProperties? ipv4;
+            IPv4InterfaceProperties? ipv4;
             try { ipv4 = nic.GetIPProperties().GetIPv4Properties(); }
             catch (NetworkInformationException) { continue; }
             if (ipv4 is null) continue;

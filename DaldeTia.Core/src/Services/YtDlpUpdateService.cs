@@ -1,6 +1,5 @@
 namespace DaldeTia.Core.Services;
 
-
 /// <summary>Cập nhật yt-dlp theo cơ chế native của chính yt-dlp và luôn có đường lui an toàn.</summary>
 public sealed class YtDlpUpdateService
 {
@@ -16,7 +15,7 @@ public sealed class YtDlpUpdateService
         enginePaths = paths;
     }
 
-    public static bool IsUpdating => System.Threading.Volatile.Read(ref updating) == 1;
+    public static bool IsUpdating => Volatile.Read(ref updating) == 1;
     public static event EventHandler? UpdatingChanged;
 
     public async Task<(bool Success, string Message)> UpdateAsync(CancellationToken cancellationToken = default)
@@ -26,7 +25,7 @@ public sealed class YtDlpUpdateService
             return (false, "yt-dlp đang được cập nhật ở nơi khác; vui lòng đợi.");
         }
 
-        System.Threading.Volatile.Write(ref updating, 1);
+        Volatile.Write(ref updating, 1);
         try
         {
             // Nâng cấp yt-dlp hai bước đồng bộ (sao lưu → tải → nghiệm thu): detach, vì bước sao lưu bằng hệ thống
@@ -39,7 +38,7 @@ public sealed class YtDlpUpdateService
         }
         finally
         {
-            System.Threading.Volatile.Write(ref updating, 0);
+            Volatile.Write(ref updating, 0);
             UpdateGate.Release();
             UpdatingChanged?.Invoke(null, EventArgs.Empty);
         }
