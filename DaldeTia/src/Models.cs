@@ -15,15 +15,15 @@ public enum JobState
     Cancelled,
 }
 
-/// <summary>Records the user's resolution to the FFMpeg-not-found prompt.</summary>
+/// <summary>Records the user's resolution to the FFmpeg-not-found prompt.</summary>
 public enum FfmpegSetupChoice
 {
-    /// <summary>No FFMpeg choice has been made yet.</summary>
+    /// <summary>No FFmpeg choice has been made yet.</summary>
     None,
-    /// <summary>User chose "FFMpeg is installed".</summary>
+    /// <summary>User chose "FFmpeg is installed".</summary>
     Installed,
-    /// <summary>User selected a custom FFMpeg executable.</summary>
+    /// <summary>User selected a custom FFmpeg executable.</summary>
     CustomSelected,
-    /// <summary>User dismissed the prompt without selecting FFMpeg.</summary>
+    /// <summary>User dismissed the prompt without selecting FFmpeg.</summary>
     Declined,
 }
