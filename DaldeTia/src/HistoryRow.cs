@@ -17,7 +17,7 @@ namespace DaldeTia;
 /// gone — it warns and asks the user to reconnect the drive.
 /// </para>
 /// </remarks>
-public sealed partial class HistoryRow
+public sealed class HistoryRow
 {
     public HistoryRow(HistoryEntry entry)
     {
